@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using Finkit.ManicTime.Shared.Plugins;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Xunit;
+
+namespace Plugins.Socket.Tests
+{
+    // The plug-in as the host creates it, once: its server is never stopped and its caches are static.
+    public class PluginFixture
+    {
+        private readonly ClientWebSocket socket;
+        private int sent;
+
+        public PluginFixture()
+        {
+            var registry = new ServiceRegistry();
+            new PluginRegistrator(registry);
+            Retreiver = registry.Resolve<IDocumentRetreiver>();
+            StatusProvider = registry.Resolve<IApplicationStatusProvider>();
+
+            for (var port = 3000; socket == null; port++)
+            {
+                var client = new ClientWebSocket();
+                try
+                {
+                    client.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/document"), CancellationToken.None).Wait();
+                    socket = client;
+                }
+                catch (AggregateException) when (port < 3002)
+                {
+                }
+            }
+        }
+
+        public IDocumentRetreiver Retreiver { get; }
+
+        public IApplicationStatusProvider StatusProvider { get; }
+
+        public DocumentInfo GetDocument(string processName, int processId)
+        {
+            return Retreiver.GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = processId });
+        }
+
+        // Sends the messages as a browser extension does, then waits until the plug-in has taken one more sent after them.
+        public void Send(params string[] messages)
+        {
+            var title = "sent " + ++sent;
+            foreach (var message in messages.Append("{\"ProcessId\":-1,\"Url\":\"x\",\"Title\":\"" + title + "\"}"))
+                socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+
+            var watch = Stopwatch.StartNew();
+            while (GetDocument("", -1)?.Title != title)
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), "The plug-in took no message.");
+                Thread.Sleep(10);
+            }
+        }
+    }
+
+    public class PluginTests : IClassFixture<PluginFixture>
+    {
+        private readonly PluginFixture plugin;
+
+        public PluginTests(PluginFixture plugin)
+        {
+            this.plugin = plugin;
+        }
+
+        private ApplicationStatus? Status(string processName, int processId)
+        {
+            return plugin.StatusProvider.GetApplicationStatus(new ActiveProcess { ProcessName = processName, ProcessId = processId }, IntPtr.Zero);
+        }
+
+        [Fact]
+        public void MessageForProcessIdGivesThatProcessItsDocument()
+        {
+            plugin.Send("{\"ProcessName\":\"browsercore\",\"ProcessId\":1,\"DocumentType\":\"Url\",\"Document\":\"https://a.example/x\",\"Title\":\"A\"}");
+
+            var document = plugin.GetDocument("browsercore", 1);
+            Assert.Equal(("Url", "https://a.example/x", "https://a.example/x", "A"), (document.DocumentType, document.DocumentName, document.DocumentGroupName, document.Title));
+        }
+
+        [Fact]
+        public void PrivateMessageGivesPrivateAndOthersActive()
+        {
+            plugin.Send("{\"ProcessId\":2,\"Url\":\"https://a.example/\",\"IsPrivate\":true}", "{\"ProcessId\":3,\"Url\":\"https://a.example/\"}");
+
+            Assert.Equal(ApplicationStatus.Private, Status("", 2));
+            Assert.Equal(ApplicationStatus.Active, Status("", 3));
+            Assert.Null(plugin.GetDocument("nothing", 4));
+            Assert.Equal(ApplicationStatus.Active, Status("nothing", 4));
+        }
+
+        [Theory]
+        [InlineData(10, "\"DocumentType\":\"Url\",\"Document\":\"a.example/x\"", "Url http://a.example/x http://a.example/x")]
+        [InlineData(11, "\"DocumentType\":\"App\",\"Document\":\"https://b.example/app\"", "App https://b.example/app b.example")]
+        [InlineData(12, "\"Url\":\"https://a.example/x/page.html\"", "Local https://a.example/x/page.html page.html")]
+        [InlineData(13, "\"DocumentType\":\"Url\",\"Document\":\"https://a.example/x\",\"DocumentName\":\"N\",\"DocumentGroup\":\"G\"", "Url N G")]
+        [InlineData(14, "\"DocumentType\":\"Url\",\"Document\":\"no web address\"", null)]
+        public void DocumentTypeGivesNameAndGroup(int processId, string fields, string expected)
+        {
+            plugin.Send("{\"ProcessId\":" + processId + "," + fields + "}");
+
+            var document = plugin.GetDocument("", processId);
+            Assert.Equal(expected, document == null ? null : document.DocumentType + " " + document.DocumentName + " " + document.DocumentGroupName);
+        }
+
+        [Fact]
+        public void MessageWithNoProcessIdIsFoundByProcessName()
+        {
+            plugin.Send(
+                "{\"ProcessName\":\"Editor\",\"Url\":\"/home/a/notes.txt\"}",
+                "{\"ProcessName\":\"browsercore\",\"Url\":\"https://a.example/b\"}",
+                "{\"ProcessName\":\"Editor\",\"ProcessId\":20,\"Url\":\"/home/a/todo.txt\"}");
+
+            Assert.Equal("notes.txt", plugin.GetDocument("EDITOR", 21).DocumentGroupName);
+            Assert.Equal("b", plugin.GetDocument("browsercore64", 22).DocumentGroupName);
+            Assert.Equal("todo.txt", plugin.GetDocument("editor", 20).DocumentGroupName);
+        }
+    }
+}
