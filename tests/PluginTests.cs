@@ -13,6 +13,8 @@ namespace Plugins.Socket.Tests
     // The plug-in as the host creates it, once: its server is never stopped and its caches are static.
     public class PluginFixture
     {
+        private readonly IDocumentRetreiver retreiver;
+        private readonly IApplicationStatusProvider statusProvider;
         private readonly ClientWebSocket socket;
         private int sent;
 
@@ -20,8 +22,8 @@ namespace Plugins.Socket.Tests
         {
             var registry = new ServiceRegistry();
             new PluginRegistrator(registry);
-            Retreiver = registry.Resolve<IDocumentRetreiver>();
-            StatusProvider = registry.Resolve<IApplicationStatusProvider>();
+            retreiver = registry.Resolve<IDocumentRetreiver>();
+            statusProvider = registry.Resolve<IApplicationStatusProvider>();
 
             for (var port = 3000; socket == null; port++)
             {
@@ -37,13 +39,14 @@ namespace Plugins.Socket.Tests
             }
         }
 
-        public IDocumentRetreiver Retreiver { get; }
-
-        public IApplicationStatusProvider StatusProvider { get; }
-
         public DocumentInfo GetDocument(string processName, int processId)
         {
-            return Retreiver.GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = processId });
+            return retreiver.GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = processId });
+        }
+
+        public ApplicationStatus? GetStatus(string processName, int processId)
+        {
+            return statusProvider.GetApplicationStatus(new ActiveProcess { ProcessName = processName, ProcessId = processId }, IntPtr.Zero);
         }
 
         // Sends the messages as a browser extension does, then waits until the plug-in has taken one more sent after them.
@@ -71,11 +74,6 @@ namespace Plugins.Socket.Tests
             this.plugin = plugin;
         }
 
-        private ApplicationStatus? Status(string processName, int processId)
-        {
-            return plugin.StatusProvider.GetApplicationStatus(new ActiveProcess { ProcessName = processName, ProcessId = processId }, IntPtr.Zero);
-        }
-
         [Fact]
         public void MessageForProcessIdGivesThatProcessItsDocument()
         {
@@ -90,10 +88,10 @@ namespace Plugins.Socket.Tests
         {
             plugin.Send("{\"ProcessId\":2,\"Url\":\"https://a.example/\",\"IsPrivate\":true}", "{\"ProcessId\":3,\"Url\":\"https://a.example/\"}");
 
-            Assert.Equal(ApplicationStatus.Private, Status("", 2));
-            Assert.Equal(ApplicationStatus.Active, Status("", 3));
+            Assert.Equal(ApplicationStatus.Private, plugin.GetStatus("", 2));
+            Assert.Equal(ApplicationStatus.Active, plugin.GetStatus("", 3));
             Assert.Null(plugin.GetDocument("nothing", 4));
-            Assert.Equal(ApplicationStatus.Active, Status("nothing", 4));
+            Assert.Equal(ApplicationStatus.Active, plugin.GetStatus("nothing", 4));
         }
 
         [Theory]
