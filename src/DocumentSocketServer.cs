@@ -98,7 +98,7 @@ namespace Plugins.Socket
         private static DocumentInfo GetDocumentFromUrl(BrowserMessage message)
         {
             message.Document = message.Url;
-            message.DocumentType = "Local";
+            message.DocumentType = "Url";
             return GetDocument(message);
         }
 
@@ -195,6 +195,7 @@ namespace Plugins.Socket
         public DocumentExtension()
         {
             IgnoreExtensions = true;
+            OriginValidator = origin => origin == null || origin.Split("://")[0].EndsWith("-extension");
         }
 
         protected override void OnMessage(MessageEventArgs e)

@@ -18,6 +18,8 @@ namespace Plugins.Socket.Tests
         private readonly ClientWebSocket socket;
         private int sent;
 
+        public Uri Address { get; private set; }
+
         public PluginFixture()
         {
             var registry = new ServiceRegistry();
@@ -28,9 +30,11 @@ namespace Plugins.Socket.Tests
             for (var port = 3000; socket == null; port++)
             {
                 var client = new ClientWebSocket();
+                client.Options.SetRequestHeader("Origin", "moz-extension://plugin-tests");
+                Address = new Uri("ws://127.0.0.1:" + port + "/document");
                 try
                 {
-                    client.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/document"), CancellationToken.None).Wait();
+                    client.ConnectAsync(Address, CancellationToken.None).Wait();
                     socket = client;
                 }
                 catch (AggregateException) when (port < 3002)
@@ -53,7 +57,7 @@ namespace Plugins.Socket.Tests
         public void Send(params string[] messages)
         {
             var title = "sent " + ++sent;
-            foreach (var message in messages.Append("{\"ProcessId\":-1,\"Url\":\"x\",\"Title\":\"" + title + "\"}"))
+            foreach (var message in messages.Append("{\"ProcessId\":-1,\"Url\":\"https://x.example/\",\"Title\":\"" + title + "\"}"))
                 socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
             var watch = Stopwatch.StartNew();
@@ -81,6 +85,10 @@ namespace Plugins.Socket.Tests
 
             var document = plugin.GetDocument("browsercore", 1);
             Assert.Equal(("Url", "https://a.example/x", "https://a.example/x", "A"), (document.DocumentType, document.DocumentName, document.DocumentGroupName, document.Title));
+
+            var page = new ClientWebSocket();
+            page.Options.SetRequestHeader("Origin", "https://a.example");
+            Assert.Throws<AggregateException>(() => page.ConnectAsync(plugin.Address, CancellationToken.None).Wait());
         }
 
         [Fact]
@@ -97,7 +105,7 @@ namespace Plugins.Socket.Tests
         [Theory]
         [InlineData(10, "\"DocumentType\":\"Url\",\"Document\":\"a.example/x\"", "Url http://a.example/x http://a.example/x")]
         [InlineData(11, "\"DocumentType\":\"App\",\"Document\":\"https://b.example/app\"", "App https://b.example/app b.example")]
-        [InlineData(12, "\"Url\":\"https://a.example/x/page.html\"", "Local https://a.example/x/page.html page.html")]
+        [InlineData(12, "\"Url\":\"https://a.example/x/\"", "Url https://a.example/x/ https://a.example/x/")]
         [InlineData(13, "\"DocumentType\":\"Url\",\"Document\":\"https://a.example/x\",\"DocumentName\":\"N\",\"DocumentGroup\":\"G\"", "Url N G")]
         [InlineData(14, "\"DocumentType\":\"Url\",\"Document\":\"no web address\"", null)]
         public void DocumentTypeGivesNameAndGroup(int processId, string fields, string expected)
@@ -112,13 +120,13 @@ namespace Plugins.Socket.Tests
         public void MessageWithNoProcessIdIsFoundByProcessName()
         {
             plugin.Send(
-                "{\"ProcessName\":\"Editor\",\"Url\":\"/home/a/notes.txt\"}",
+                "{\"ProcessName\":\"Editor\",\"Url\":\"https://a.example/notes\"}",
                 "{\"ProcessName\":\"browsercore\",\"Url\":\"https://a.example/b\"}",
-                "{\"ProcessName\":\"Editor\",\"ProcessId\":20,\"Url\":\"/home/a/todo.txt\"}");
+                "{\"ProcessName\":\"Editor\",\"ProcessId\":20,\"Url\":\"https://a.example/todo\"}");
 
-            Assert.Equal("notes.txt", plugin.GetDocument("EDITOR", 21).DocumentGroupName);
-            Assert.Equal("b", plugin.GetDocument("browsercore64", 22).DocumentGroupName);
-            Assert.Equal("todo.txt", plugin.GetDocument("editor", 20).DocumentGroupName);
+            Assert.Equal("https://a.example/notes", plugin.GetDocument("EDITOR", 21).DocumentName);
+            Assert.Equal("https://a.example/b", plugin.GetDocument("browsercore64", 22).DocumentName);
+            Assert.Equal("https://a.example/todo", plugin.GetDocument("editor", 20).DocumentName);
         }
     }
 }
