@@ -106,6 +106,7 @@ namespace Plugins.Socket.Tests
         [InlineData(10, "\"DocumentType\":\"Url\",\"Document\":\"a.example/x\"", "Url http://a.example/x http://a.example/x")]
         [InlineData(11, "\"DocumentType\":\"App\",\"Document\":\"https://b.example/app\"", "App https://b.example/app b.example")]
         [InlineData(12, "\"Url\":\"https://a.example/x/\"", "Url https://a.example/x/ https://a.example/x/")]
+        [InlineData(15, "\"DocumentType\":\"Local\",\"Document\":\"/home/a/notes.txt\"", "Local /home/a/notes.txt notes.txt")]
         [InlineData(13, "\"DocumentType\":\"Url\",\"Document\":\"https://a.example/x\",\"DocumentName\":\"N\",\"DocumentGroup\":\"G\"", "Url N G")]
         [InlineData(14, "\"DocumentType\":\"Url\",\"Document\":\"no web address\"", null)]
         public void DocumentTypeGivesNameAndGroup(int processId, string fields, string expected)
