@@ -134,11 +134,10 @@ namespace Plugins.Socket
         public static bool IsPrivate(string processName, int processId)
         {
             var message = GetMessage(processName, processId);
-            while (message != null)
+            if (message != null)
             {
-                var v = message.IsPrivate;
-                if (v != null)
-                    return v.Value;
+                if (message.IsPrivate != null)
+                    return message.IsPrivate.Value;
 
                 return false;
             }
