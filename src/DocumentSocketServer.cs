@@ -102,12 +102,12 @@ namespace Plugins.Socket
             return GetDocument(message);
         }
 
-        private static string GetDocumentName(string url, string documentType)
+        private static string GetDocumentName(string document, string documentType)
         {
             if (documentType != "Url")
-                return url;
+                return document;
 
-            var uri = UrlHelper.ExtractUrl(url);
+            var uri = UrlHelper.ExtractUrl(document);
             if (uri == null)
                 return null;
 
